@@ -1,0 +1,68 @@
+using System;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace UDmmLib
+{
+    public class DllPathInit
+    {
+        private static string myApplicationPath;
+
+        public static bool Init()
+        {
+            try
+            {
+                myApplicationPath = Assembly.GetExecutingAssembly().Location;
+                int lastIndex = myApplicationPath.LastIndexOf("\\");
+                if (lastIndex > 0)
+                {
+                    // Keeps the trailing backslash so a file name can be appended directly.
+                    myApplicationPath = myApplicationPath.Substring(0, lastIndex + 1);
+                }
+
+                AppDomain currentDomain = AppDomain.CurrentDomain;
+                
+                // Runs only when normal probing fails; the handler then loads referenced DLLs from
+                // this library's folder.
+                currentDomain.AssemblyResolve += new ResolveEventHandler(MyResolveEventHandler);
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show("DllPathInit exception " + e.Message);
+                return false;
+            }
+            return true;
+        }
+
+        private static System.Reflection.Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
+        {
+            Assembly newAssembly;
+            string assemblyFileName = string.Empty;
+
+            Assembly asm = Assembly.GetExecutingAssembly();
+            AssemblyName[] referedAssemblies = asm.GetReferencedAssemblies();
+
+            foreach (AssemblyName referedAssembly in referedAssemblies)
+            {
+                // Matches on the simple name only, the text before the first comma, so version and
+                // culture are ignored. A requested name with no comma makes IndexOf return -1 and
+                // Substring throw.
+                if (referedAssembly.FullName.Substring(0, referedAssembly.FullName.IndexOf(",")) == args.Name.Substring(0, args.Name.IndexOf(",")))
+                {
+                    assemblyFileName = myApplicationPath + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
+                    break;
+                }
+            }
+
+            // Null tells the runtime this handler cannot supply the assembly, so other handlers or
+            // the normal load failure follow.
+            if (assemblyFileName.Length == 0)
+            {
+                return null;
+            }
+
+            newAssembly = Assembly.LoadFrom(assemblyFileName);
+            return newAssembly;
+        }
+    }
+}
