@@ -30,68 +30,68 @@ namespace UDmmPanel {
         #region /* ListOfRanges */
 
         private RANGES_STR[] rangesVDC = new RANGES_STR[] {
-            /* 00 */ new RANGES_STR("AUTO",   0.0,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VDC   ),
-            /* 01 */ new RANGES_STR("50 mV", 50e-3, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VDC   ),
-            /* 02 */ new RANGES_STR("500 mV",500e-3,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VDC   ),
-            /* 03 */ new RANGES_STR("5 V",     5.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VDC   ),
-            /* 04 */ new RANGES_STR("50 V",   50.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VDC   ),
-            /* 05 */ new RANGES_STR("500 V", 500.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VDC   ),
-            /* 06 */ new RANGES_STR("1000 V",1000.0,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VDC   )
+            /* 00 */ new RANGES_STR("AUTO",   0.0,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VDC   ),
+            /* 01 */ new RANGES_STR("50 mV", 50e-3, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VDC   ),
+            /* 02 */ new RANGES_STR("500 mV",500e-3,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VDC   ),
+            /* 03 */ new RANGES_STR("5 V",     5.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VDC   ),
+            /* 04 */ new RANGES_STR("50 V",   50.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VDC   ),
+            /* 05 */ new RANGES_STR("500 V", 500.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VDC   ),
+            /* 06 */ new RANGES_STR("1000 V",1000.0,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VDC   )
         };
         private RANGES_STR[] rangesVAC = new RANGES_STR[] {
-            /* 00 */ new RANGES_STR("AUTO",   0.0,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VAC   ),
-            /* 01 */ new RANGES_STR("500 mV",500e-3,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VAC   ),
-            /* 02 */ new RANGES_STR("5 V",     5.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VAC   ),
-            /* 03 */ new RANGES_STR("50 V",   50.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VAC   ),
-            /* 04 */ new RANGES_STR("500 V", 500.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VAC   ),
-            /* 05 */ new RANGES_STR("1000 V",1000.0,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VAC   )
+            /* 00 */ new RANGES_STR("AUTO",   0.0,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VAC   ),
+            /* 01 */ new RANGES_STR("500 mV",500e-3,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VAC   ),
+            /* 02 */ new RANGES_STR("5 V",     5.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VAC   ),
+            /* 03 */ new RANGES_STR("50 V",   50.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VAC   ),
+            /* 04 */ new RANGES_STR("500 V", 500.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VAC   ),
+            /* 05 */ new RANGES_STR("1000 V",1000.0,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VAC   )
         };
         private RANGES_STR[] rangesVAD = new RANGES_STR[] {
-            /* 00 */ new RANGES_STR("AUTO",   0.0,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VAD   ),
-            /* 01 */ new RANGES_STR("500 mV",500e-3,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VAD   ),
-            /* 02 */ new RANGES_STR("5 V",     5.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VAD   ),
-            /* 03 */ new RANGES_STR("50 V",   50.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VAD   ),
-            /* 04 */ new RANGES_STR("500 V", 500.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VAD   ),
-            /* 05 */ new RANGES_STR("1000 V",1000.0,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_VAD   )
+            /* 00 */ new RANGES_STR("AUTO",   0.0,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VAD   ),
+            /* 01 */ new RANGES_STR("500 mV",500e-3,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VAD   ),
+            /* 02 */ new RANGES_STR("5 V",     5.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VAD   ),
+            /* 03 */ new RANGES_STR("50 V",   50.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VAD   ),
+            /* 04 */ new RANGES_STR("500 V", 500.0, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VAD   ),
+            /* 05 */ new RANGES_STR("1000 V",1000.0,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_VAD   )
         };
         private RANGES_STR[] rangesADC = new RANGES_STR[] {
-            /* 00 */ new RANGES_STR("AUTO",   0.0,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_ADC   ),
-            /* 01 */ new RANGES_STR("300 mA",300e-3,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_ADC   ),
-            /* 02 */ new RANGES_STR("2 A",      2.0,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_ADC   )
+            /* 00 */ new RANGES_STR("AUTO",   0.0,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_IDC   ),
+            /* 01 */ new RANGES_STR("300 mA",300e-3,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_IDC   ),
+            /* 02 */ new RANGES_STR("2 A",      2.0,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_IDC   )
         };
         private RANGES_STR[] rangesAAC = new RANGES_STR[] {
-            /* 00 */ new RANGES_STR("AUTO",   0.0,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_AAC   ),
-            /* 01 */ new RANGES_STR("300 mA",300e-3,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_AAC   ),
-            /* 02 */ new RANGES_STR("2 A",      2.0,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_AAC   )
+            /* 00 */ new RANGES_STR("AUTO",   0.0,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_IAD   ),
+            /* 01 */ new RANGES_STR("300 mA",300e-3,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_IAD   ),
+            /* 02 */ new RANGES_STR("2 A",      2.0,UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_IAD   )
         };
         private RANGES_STR[] rangesOHM = new RANGES_STR[] {
-            /* 00 */ new RANGES_STR("AUTO",   0.0,     UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_OHM   ),
-            /* 01 */ new RANGES_STR("500 Ohm",500.0,   UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_OHM   ),
-            /* 02 */ new RANGES_STR("5 kOhm", 5e3,     UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_OHM   ),
-            /* 03 */ new RANGES_STR("50 kOhm",50e3,    UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_OHM   ),
-            /* 04 */ new RANGES_STR("500 kOhm",500e3,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_OHM   ),
-            /* 05 */ new RANGES_STR("5 MOhm",  5e6,    UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_OHM   ),
-            /* 06 */ new RANGES_STR("40 MOhm", 40e6,   UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_OHM   )
+            /* 00 */ new RANGES_STR("AUTO",   0.0,     UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_RES   ),
+            /* 01 */ new RANGES_STR("500 Ohm",500.0,   UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_RES   ),
+            /* 02 */ new RANGES_STR("5 kOhm", 5e3,     UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_RES   ),
+            /* 03 */ new RANGES_STR("50 kOhm",50e3,    UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_RES   ),
+            /* 04 */ new RANGES_STR("500 kOhm",500e3,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_RES   ),
+            /* 05 */ new RANGES_STR("5 MOhm",  5e6,    UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_RES   ),
+            /* 06 */ new RANGES_STR("40 MOhm", 40e6,   UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_RES   )
         };
         private RANGES_STR[] rangesSHO = new RANGES_STR[] { // beep threshold is at 20 Ohm
-            /* 00 */ new RANGES_STR("500 Ohm",500.0,   UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_OHM, 0.0, 20.0 )
+            /* 00 */ new RANGES_STR("500 Ohm",500.0,   UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_RES, 0.0, 20.0 )
         };
         private RANGES_STR[] rangesCAP = new RANGES_STR[] {
-            /* 00 */ new RANGES_STR("AUTO",   0.0,    UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_CAP   ),
-            /* 01 */ new RANGES_STR("500 nF", 500e-9, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_CAP   ),
-            /* 02 */ new RANGES_STR("5 µF",   5e-6,   UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_CAP   ),
-            /* 03 */ new RANGES_STR("50 µF",  50e-6,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_CAP   ),
-            /* 04 */ new RANGES_STR("500 µF", 500e-6, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_CAP   )
+            /* 00 */ new RANGES_STR("AUTO",   0.0,    UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_CAP   ),
+            /* 01 */ new RANGES_STR("500 nF", 500e-9, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_CAP   ),
+            /* 02 */ new RANGES_STR("5 µF",   5e-6,   UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_CAP   ),
+            /* 03 */ new RANGES_STR("50 µF",  50e-6,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_CAP   ),
+            /* 04 */ new RANGES_STR("500 µF", 500e-6, UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_CAP   )
         };
         private RANGES_STR[] rangesHZ = new RANGES_STR[] {
-            /* 00 */ new RANGES_STR("500 Hz", 500.0,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_HZ    ),
-            /* 01 */ new RANGES_STR("2 MHz",  2e6,    UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_HZ    )
+            /* 00 */ new RANGES_STR("500 Hz", 500.0,  UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_FREQ    ),
+            /* 01 */ new RANGES_STR("2 MHz",  2e6,    UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_FREQ    )
         };
         private RANGES_STR[] rangesDIO = new RANGES_STR[] {
-            /* 00 */ new RANGES_STR("AUTO",   0.0,    UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_DIO   )
+            /* 00 */ new RANGES_STR("AUTO",   0.0,    UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_DIO   )
         };
         private RANGES_STR[] rangesTMP = new RANGES_STR[] {
-            /* 00 */ new RANGES_STR("AUTO",   0.0,    UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.MEAS_TEMP  )
+            /* 00 */ new RANGES_STR("AUTO",   0.0,    UDmmLib.UDmmLibClass.UDMM_MEASUREMENTS.UDMM_TEMP  )
         };
         #endregion
 
@@ -555,7 +555,7 @@ namespace UDmmPanel {
                     commandErr = MyUDmm.GetLastErrCode();
                     dispHourglass = 0.0;
                     ShowCommLed(false);
-                    if ((commandErr != UDmmLib.UDmmLibClass.ERROR_CODE.NO_ERROR) || (initializeCommunicationDevIDN == null)) {
+                    if ((commandErr != UDmmLib.UDmmLibClass.ERROR_CODE.ERR_OK) || (initializeCommunicationDevIDN == null)) {
                         lock (setCriticalErrorLocker) {
                             setCriticalError = true;
                             criticalErrorString = string.Empty;
@@ -592,14 +592,14 @@ namespace UDmmPanel {
                         }
                         dispHourglass = 0.0;
                         ShowCommLed(false);
-                        if (startMeasurement_Res == UDmmLib.UDmmLibClass.StartMeasurementResult.STARTMEASUREMENT_CRITICAL_ERROR) {
+                        if (startMeasurement_Res == UDmmLib.UDmmLibClass.StartMeasurementResult.MSTAT_ERR) {
                             lock (setCriticalErrorLocker) {
                                 setCriticalError = true;
                                 criticalErrorString = string.Empty;
                             }
                             return;
                         }
-                        if (startMeasurement_Res == UDmmLib.UDmmLibClass.StartMeasurementResult.STARTMEASUREMENT_HIGHVOLTAGE_CHECK) {
+                        if (startMeasurement_Res == UDmmLib.UDmmLibClass.StartMeasurementResult.MSTAT_INPHV) {
                             MessageBoxExType("Hight voltage is applied to the multimeter's input. Cannot proceed with the selected measurement.", Utils.MessageBoxEx.MessageBoxExButtons.Ok);
                             lock (setCriticalErrorLocker) {
                                 setCriticalError = true;
@@ -684,7 +684,7 @@ namespace UDmmPanel {
                         resultValue = MyUDmm.GetMeasurement(0);
                         errCode = MyUDmm.GetLastErrCode();
                         deviceDescription = MyUDmm.GetLastErrStr();
-                        if (errCode == UDmmLib.UDmmLibClass.ERROR_CODE.CAL_ERROR) {
+                        if (errCode == UDmmLib.UDmmLibClass.ERROR_CODE.ERR_CALTEMP) {
                             lock (dispDataLocker) {
                                 dispValueText = "CAL ERR";
                                 if (showInternalTempInfoWindow)

@@ -690,7 +690,7 @@ namespace UDmmLib
                                     mType, mRange, maxDiff, stabTime));
 
             StartMeasurementResult rv = _StartMeasurement_(mType, mRange, true, true);
-            if (rv != StartMeasurementResult.MESSTART_OK)
+            if (rv != StartMeasurementResult.MSTAT_OK)
             {
 
                 SetLastErr(ERROR_CODE.ERR_MESSTART);
@@ -890,7 +890,7 @@ namespace UDmmLib
                 return ERROR_CODE.ERR_CALTEMP;
 
             dumpWrite("CalibrateTempRes: DIO to charge MOS cap");
-            if (_StartMeasurement_(UDMM_MEASUREMENTS.UDMM_DIO, 0, true, true) != StartMeasurementResult.MESSTART_OK)
+            if (_StartMeasurement_(UDMM_MEASUREMENTS.UDMM_DIO, 0, true, true) != StartMeasurementResult.MSTAT_OK)
                 return ERROR_CODE.ERR_MESSTART;
 
             // The wait time comes from T_DIO_charge_msec, 100..5000 ms.

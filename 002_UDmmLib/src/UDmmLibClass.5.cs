@@ -497,7 +497,7 @@ namespace UDmmLib
             // 2.0 range, still select it.
             for (_CyclicCFGinx = 0; _CyclicCFGinx < UdmmCfg.GetLength(0); _CyclicCFGinx++)
             {
-                // Temperature configurations can only be chosen when SpecDeviceON is set.
+                // The 300 uA ranges (UDMM_CFG_TEMPC/TEMPF) can only be chosen when SpecDeviceON is set.
                 if ((_CyclicCFGinx == (int)UDMM_CFGinx.UDMM_CFG_TEMPC || _CyclicCFGinx == (int)UDMM_CFGinx.UDMM_CFG_TEMPF) && SpecDeviceON == false)
                     continue;
                 double mRangeSup = UdmmCfg[_CyclicCFGinx].cfg_mRange;
@@ -745,7 +745,7 @@ namespace UDmmLib
                 {
                     // start measurements
                     if (TempCalibThreadFunStop) goto ExitBreak;
-                    if (_StartMeasurement_(UDMM_MEASUREMENTS.UDMM_TEMP, 0, true, true) != ERROR_CODE.ERR_OK)
+                    if (_StartMeasurement_(UDMM_MEASUREMENTS.UDMM_TEMP, 0, true, true) != StartMeasurementResult.MSTAT_OK)
                     {
                         SetLastErr(ERROR_CODE.ERR_MESSTART);
                         goto ExitBreak;
@@ -922,16 +922,16 @@ namespace UDmmLib
             bool negF;
             if ((tempU32 & (UInt32)0x800000) != 0)
             {
-                // After this step 0x800000 stays 0x800000, and bit 23 is never summed below, so
-                // the most negative input comes out as 0.
+                // After this step 0x800000 stays 0x800000; its bit 23 is summed below, so the
+                // most negative input comes out as -2.0.
                 tempU32 = ((~tempU32) & (UInt32)0xffffff) + 1;
                 negF = true;
             }
             else negF = false;
             f = 0;
-            // Only bits 0..22 are summed, and bit i is worth 2^(i-22), so 0x400000 gives 1.0 and
-            // 0x000001 gives about 2.4e-7. The result stays below 2.0 in magnitude.
-            for (int i = 0; i < 23; i++)
+            // Bits 0..23 are summed, and bit i is worth 2^(i-22), so 0x400000 gives 1.0 and
+            // 0x000001 gives about 2.4e-7. Only the negative full scale reaches 2.0 in magnitude.
+            for (int i = 0; i < 24; i++)
             {
                 if ((tempU32 & (1 << i)) != 0)
                 {

@@ -397,7 +397,9 @@ namespace UDmmLib
             /// <summary>
             /// Equals the entry count, 37, so it can size the configuration buffer.
             /// </summary>
-            UDMMinx_NUM             // number
+            UDMMinx_NUM,            // number
+            UDMM_CFG_TEMPC = UDMMinx_IDC_300uA,     // 300 uA ranges: special device only
+            UDMM_CFG_TEMPF = UDMMinx_IAD_300uA
         };
         public enum UDMM_MEASUREMENTS : int
         {
