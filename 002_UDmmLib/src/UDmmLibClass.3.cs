@@ -252,7 +252,7 @@ namespace UDmmLib
 			}
 
 			// Read factors file name unless specified as parameter
-			String filename = String.Empty;
+			String filename = sSerialIniFile;
 			// Only an empty string opens the dialog and the confirmation. Any other value,
 			// including null, skips both.
 			if (sSerialIniFile == String.Empty)
@@ -302,7 +302,7 @@ namespace UDmmLib
 			// Read and then upload calibration factors
 			try
 			{
-				if (!checkDevSerialAndCalDate(true) || !DevSerialCalData_OK)
+				if (!checkDevSerialAndCalDate(true, filename) || !DevSerialCalData_OK)
 				{
 					this.SetLastErr(ERROR_CODE.ERR_INI, "UDMMser.ini file contents error");
 					this.CallLockCheck(false);

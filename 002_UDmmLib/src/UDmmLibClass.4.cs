@@ -888,7 +888,7 @@ namespace UDmmLib
         /// mismatched or bad cache file still returns true, with DevSerialCalData_OK left false so
         /// factors come from device memory.
         /// </summary>
-        private bool checkDevSerialAndCalDate(bool ignoreSN)
+        private bool checkDevSerialAndCalDate(bool ignoreSN, string iniFileName = null)
         {
             DevSerialCalData_OK = false;
             dumpWrite("checkDevSerialAndCalDate()");
@@ -915,7 +915,7 @@ namespace UDmmLib
             DevSerialCalData_FileName = string.Format(DevSerialCalData_FileNamePattern, fileSerial);
             try
             {
-                IniFile ini = new IniFile(DataPath + "\\" + DevSerialCalData_FileName, false, true);
+                IniFile ini = new IniFile(iniFileName ?? DataPath + "\\" + DevSerialCalData_FileName, false, true);
                 if (!ignoreSN)
                 {
                     // The cache is used only if both the serial and the calibration date match, so
