@@ -12,7 +12,7 @@ namespace UDmm.Tests
 {
     /// <summary>
     /// The simulated meter's input file, and libraries made as a caller makes them, each with a
-    /// data folder of its own holding a copy of UDmmLib.ini.
+    /// data folder of its own holding a copy of UDmmLib.ini, its data path and its dump log.
     /// </summary>
     static class Meter
     {
@@ -36,6 +36,7 @@ namespace UDmm.Tests
             string folder = Path.Combine(Path.GetTempPath(), "udmm_tests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             List<string> lines = File.ReadAllLines(Path.Combine(ProgramFolder, "UDmmLib.ini")).ToList();
+            lines.Insert(lines.IndexOf("[DUMP]") + 1, "DATAPATH=.");
             foreach (string setting in settings)
             {
                 string key = setting.Split('=')[0] + "=";
