@@ -203,9 +203,9 @@ namespace UDmmLib
             TempThResStab_msec = 5000;
             TempThResStab_Ohm = 10;
             TempDIO_charge_msec = 500;
-            // NTC 4.7 kOhm at 25 °C
+            // NTC 4.7 kOhm at 25 °C, within the 5 kOhm range's 10 kOhm reach: an open NTC reads above it
             _Cyclic_TempDioCurve = new _Cyclic_TempDioCurve_STR[] {
-                new _Cyclic_TempDioCurve_STR(0, 15934), new _Cyclic_TempDioCurve_STR(10, 9528),
+                new _Cyclic_TempDioCurve_STR(10, 9528),
                 new _Cyclic_TempDioCurve_STR(20, 5901), new _Cyclic_TempDioCurve_STR(25, 4700),
                 new _Cyclic_TempDioCurve_STR(30, 3772), new _Cyclic_TempDioCurve_STR(40, 2481),
                 new _Cyclic_TempDioCurve_STR(50, 1675), new _Cyclic_TempDioCurve_STR(60, 1158),
