@@ -94,6 +94,11 @@ namespace UDmm.Tests
             Assert.Equal(R.MSTAT_OK, lib.StartMeasurement(M.UDMM_IDC, 0));
             Assert.Equal("300 µA", Meter.ReadUntil(lib, "100.00 µA").RangeString);
             Assert.True(lib.SetDataPath("_SpecDevice_OFF_"));
+            Assert.Null(lib.GetMesCalibFactors(M.UDMM_IDC, 0.0003));
+            lib.CloseLib();
+
+            lib = Meter.Connected("SpecDevice=ON");
+            Assert.NotNull(lib.GetMesCalibFactors(M.UDMM_IDC, 0.0003));
             lib.CloseLib();
         }
 
