@@ -19,17 +19,17 @@ namespace UDmm.Tests
         {
             Meter.Input("VDC=1");
             UDmmLibClass lib = Meter.NewLib();
-            Assert.Equal("UD170042#A5UDMM01", lib.InitializeCommunication(-1));
+            // a caller with a message loop opens it; the calls come from another thread
+            Assert.Equal("UD170042#A5UDMM01", Ui.Run(() => lib.InitializeCommunication(-1)));
             FormDebUSB window = Field<FormDebUSB>(lib, "myFormDebUSB");
             Assert.True(window.Visible);
-            Assert.Contains("A5UDMM01", window.Controls.OfType<TextBox>().Single().Text);
+            Assert.Contains("A5UDMM01", Ui.Run(() => window.Controls.OfType<TextBox>().Single().Text));
 
             lib.StartMeasurement(M.UDMM_VDC, 5);
-            Application.DoEvents();
             ListBox calls = window.Controls.OfType<ListBox>().Single();
-            Assert.Contains(">>> StartMeasurement(mType=UDMM_VDC, mRange=5)", calls.Items.Cast<string>());
+            Assert.Contains(">>> StartMeasurement(mType=UDMM_VDC, mRange=5)", Ui.Run(() => calls.Items.Cast<string>().ToList()));
 
-            window.Close();
+            Ui.Run(() => window.Close());
             Assert.Null(lib.GetMesCalibFactors(M.UDMM_VDC, 5));
             Assert.Equal(UDmmLibClass.ERROR_CODE.ERR_NOINIT, lib.GetLastErrCode());
             lib.CloseLib();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using UDmmLib;
 using Xunit;
 
@@ -22,6 +23,7 @@ namespace UDmm.Tests
         static Meter()
         {
             Environment.SetEnvironmentVariable("UDMM_STUB_INPUT", InputFile);
+            Ui.Run(() => { });      // windows first, before the tests leave threads and garbage behind
         }
 
         /// <summary>Applies signals, e.g. Input("VDC=1.5", "RES=100").</summary>
@@ -36,7 +38,7 @@ namespace UDmm.Tests
             string folder = Path.Combine(Path.GetTempPath(), "udmm_tests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             List<string> lines = File.ReadAllLines(Path.Combine(ProgramFolder, "UDmmLib.ini")).ToList();
-            lines.Insert(lines.IndexOf("[DUMP]") + 1, "DATAPATH=.");
+            lines.InsertRange(lines.IndexOf("[DUMP]") + 1, new[] { "DATAPATH=.", "DUMPPATH=." });
             foreach (string setting in settings)
             {
                 string key = setting.Split('=')[0] + "=";
@@ -112,6 +114,37 @@ namespace UDmm.Tests
                 unchecked { hash += line.GetHashCode(); }
             body.Add("#C=" + hash);
             File.WriteAllLines(file, body);
+        }
+    }
+
+    /// <summary>
+    /// The one thread with a message loop that all windows of the tests live on, started before
+    /// the first test that needs it.
+    /// </summary>
+    static class Ui
+    {
+        static readonly Control invoker;
+
+        static Ui()
+        {
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Control control = null;
+            Thread ui = new Thread(() => { control = new Control(); control.CreateControl(); ready.Set(); Application.Run(); });
+            ui.IsBackground = true;
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            ready.WaitOne();
+            invoker = control;
+        }
+
+        public static T Run<T>(Func<T> work)
+        {
+            return (T)invoker.Invoke(work);
+        }
+
+        public static void Run(Action work)
+        {
+            invoker.Invoke(work);
         }
     }
 }

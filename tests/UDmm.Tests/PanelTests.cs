@@ -10,19 +10,17 @@ using Xunit;
 namespace UDmm.Tests
 {
     /// <summary>
-    /// The panel as Program.Main runs it, on a thread of its own, driven by its own mouse events.
+    /// The panel as Program.Main makes it, shown on the tests' UI thread and driven by its own
+    /// mouse events.
     /// </summary>
     sealed class Panel : IDisposable
     {
         public FormPanel Form;
-        readonly Thread ui;
 
         public Panel()
         {
-            ui = new Thread(() => { Form = new FormPanel(); Application.Run(Form); });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-            WaitFor(() => Form != null && Form.IsHandleCreated && Form.Visible, "the window");
+            Ui.Run(() => { Form = new FormPanel(); Form.Show(); });
+            WaitFor(() => Get<Thread>("threadDevReading") != null, "window loaded");
         }
 
         public T Get<T>(string field)
@@ -33,7 +31,7 @@ namespace UDmm.Tests
         void Mouse(string handler, int x, int y)
         {
             MethodInfo m = typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance);
-            Form.Invoke(new Action(() => m.Invoke(Form, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) })));
+            Ui.Run(() => m.Invoke(Form, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) }));
         }
 
         public void Click(Point p)
@@ -67,9 +65,7 @@ namespace UDmm.Tests
 
         public void Dispose()
         {
-            if (!Form.IsDisposed)
-                Form.Invoke(new Action(Form.Close));
-            ui.Join(10000);
+            Ui.Run(() => Form.Close());
         }
     }
 
@@ -136,7 +132,7 @@ namespace UDmm.Tests
         {
             using (Panel panel = new Panel())
             {
-                Point start = panel.Form.Location;
+                Point start = Ui.Run(() => panel.Form.Location);
                 panel.Drag(new Point(100, 10), new Point(140, 25));
                 panel.WaitFor(() => panel.Form.Location == new Point(start.X + 40, start.Y + 15), "move");
             }
