@@ -132,7 +132,9 @@ namespace UDmm.Tests
         {
             using (Panel panel = new Panel())
             {
-                Point start = Ui.Run(() => panel.Form.Location);
+                // the window system places the window asynchronously: wait until it stays put
+                Point start = Point.Empty;
+                panel.WaitFor(() => { Point p = start; Thread.Sleep(300); start = Ui.Run(() => panel.Form.Location); return p == start; }, "steady window");
                 panel.Drag(new Point(100, 10), new Point(140, 25));
                 panel.WaitFor(() => panel.Form.Location == new Point(start.X + 40, start.Y + 15), "move");
             }
