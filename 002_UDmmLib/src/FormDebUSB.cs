@@ -50,10 +50,9 @@ namespace UDmmLib
 
         private void FormDebUSB_FormClosed(object sender, FormClosedEventArgs e)
         {
-            // the library closes the window itself in CloseCommunicationFun: only a user's close
-            // closes the communication from here
-            if (e.CloseReason == CloseReason.UserClosing)
-                myLib.DebUSB_CloseHandle();
+            // when CloseCommunicationFun closes the window, the communication is closed twice,
+            // the second time with nothing left open
+            myLib.DebUSB_CloseHandle();
         }
     }
 }
