@@ -43,12 +43,12 @@ namespace FTD2XX_NET
             Encoding.ASCII.GetBytes("250301").CopyTo(memory, 491);
             bool spec = Value(ReadInputs(), "SPEC", 0) == 1;
             for (int i = 0; i <= 33; i++)
-                WriteFloat(0x10 + 8 * i, Gain(i, spec));
-            WriteFloat(0x1E3, Gain(34, spec));
-            WriteFloat(0x1E7, 0f);
+                WriteFactors(0x10 + 8 * i, Gain(i, spec));
+            WriteFactors(0x1E3, Gain(34, spec));
         }
 
-        void WriteFloat(int addr, double value)
+        /// <summary>Factory factors: k at kAddr, q = 0 right after it.</summary>
+        void WriteFactors(int addr, double value)
         {
             BitConverter.GetBytes((float)value).CopyTo(memory, addr);
             BitConverter.GetBytes(0f).CopyTo(memory, addr + 4);
