@@ -491,11 +491,11 @@ namespace UDmmPanel {
             lock (devAccessLocker) {
                 isInitialized = false;
             }
+            if (criticalErrorString == string.Empty)
+                criticalErrorString = MyUDmm.GetLastErrStr();
             myStopMeasurement();
             myCloseCommunication();
             setDisplayPicture();
-            if (criticalErrorString == string.Empty)
-                criticalErrorString = MyUDmm.GetLastErrStr();
             if (criticalErrorString != string.Empty)
                 MessageBoxExType(criticalErrorString, Utils.MessageBoxEx.MessageBoxExButtons.Ok);            
             criticalErrorString = string.Empty;
@@ -558,7 +558,7 @@ namespace UDmmPanel {
                     if ((commandErr != UDmmLib.UDmmLibClass.ERROR_CODE.ERR_OK) || (initializeCommunicationDevIDN == null)) {
                         lock (setCriticalErrorLocker) {
                             setCriticalError = true;
-                            criticalErrorString = string.Empty;
+                            criticalErrorString = MyUDmm.GetLastErrStr();
                         }
                         return;
                     }
@@ -570,7 +570,7 @@ namespace UDmmPanel {
                     } else {
                         lock (setCriticalErrorLocker) {
                             setCriticalError = true;
-                            criticalErrorString = string.Empty;
+                            criticalErrorString = MyUDmm.GetLastErrStr();
                         }
                         return;
                     }
@@ -595,7 +595,7 @@ namespace UDmmPanel {
                         if (startMeasurement_Res == UDmmLib.UDmmLibClass.StartMeasurementResult.MSTAT_ERR) {
                             lock (setCriticalErrorLocker) {
                                 setCriticalError = true;
-                                criticalErrorString = string.Empty;
+                                criticalErrorString = MyUDmm.GetLastErrStr();
                             }
                             return;
                         }
