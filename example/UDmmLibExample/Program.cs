@@ -31,8 +31,9 @@ class Program
             return Fail(udmm, "InitializeCommunication");
         Console.WriteLine("device: " + device);
 
-        if (udmm.StartMeasurement(type, range) != UDmmLibClass.StartMeasurementResult.MSTAT_OK)
-            return Fail(udmm, "StartMeasurement");
+        UDmmLibClass.StartMeasurementResult started = udmm.StartMeasurement(type, range);
+        if (started != UDmmLibClass.StartMeasurementResult.MSTAT_OK)
+            return Fail(udmm, "StartMeasurement (" + started + ")");
         UDmmLibClass.MeasurementResult res = null;
         for (int i = 0; i < 5; i++)
         {
