@@ -692,7 +692,7 @@ namespace UDmmLib
 			catch (System.Exception e)
 			{
 				this.SetLastErr(e);
-				return null;
+				return new MeasurementResult();
 			}
 		}
 		private MeasurementResult _GetMeasurement_(int mSecTimeout)
