@@ -435,10 +435,11 @@ namespace UDmmLib
 				// LastType
 				if (lastMType == UDMM_MEASUREMENTS.UDMM_IDC || lastMType == UDMM_MEASUREMENTS.UDMM_IAD)
 				{
-					// A zero lastMTypeValidTime means the last type never expires. Otherwise it
-					// expires once the tick count passes the stored time. The subtraction form
-					// keeps working when the tick counter wraps.
-					if (lastMTypeValidTime > 0 && GetTickCountNZ() - lastMTypeValidTime > 0)
+					// A zero lastMTypeValidTime means the last type never expires, and -1 (set
+					// through MTypeValidTime) that it expires at once. Otherwise it expires once the
+					// tick count passes the stored time, which may be negative after a long uptime.
+					// The subtraction form keeps working when the tick counter wraps.
+					if (lastMTypeValidTime != 0 && (lastMTypeValidTime == -1 || GetTickCountNZ() - lastMTypeValidTime > 0))
 					{
 						dumpWrite("_StartMeasurementFun lastMType=I lost validity");
 						lastType = 0;
@@ -450,7 +451,7 @@ namespace UDmmLib
 				}
 				else if (lastMType == UDMM_MEASUREMENTS.UDMM_RES || lastMType == UDMM_MEASUREMENTS.UDMM_CAP || lastMType == UDMM_MEASUREMENTS.UDMM_DIO || lastMType == UDMM_MEASUREMENTS.UDMM_TEMP)
 				{
-					if (lastMTypeValidTime > 0 && GetTickCountNZ() - lastMTypeValidTime > 0)
+					if (lastMTypeValidTime != 0 && (lastMTypeValidTime == -1 || GetTickCountNZ() - lastMTypeValidTime > 0))
 					{
 						dumpWrite("_StartMeasurementFun lastMType=R lost validity");
 						lastType = 0;

@@ -552,7 +552,7 @@ namespace UDmmLib
                 }
             }
             // Records the end of the validity window only once per measurement. A delay of -1
-            // marks it as never expiring.
+            // marks it as expired at once, so the input voltage is checked at every start.
             if (lastMTypeValidTime == 0)
             {
                 if (lastMTypeValidTime_Delay == -1)

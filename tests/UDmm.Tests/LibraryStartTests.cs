@@ -77,6 +77,15 @@ namespace UDmm.Tests
             lib.MTypeValidTime = -7;
             Assert.Equal(2000, lib.MTypeValidTime);
             lib.CloseLib();
+
+            // -1: the input voltage is checked at every start, also within the same group
+            Meter.Input("RES=100");
+            lib = Meter.Connected();
+            lib.MTypeValidTime = -1;
+            Assert.Equal(UDmmLibClass.StartMeasurementResult.MSTAT_OK, lib.StartMeasurement(UDmmLibClass.UDMM_MEASUREMENTS.UDMM_RES, 500));
+            Meter.Input("VDC=12", "RES=100");
+            Assert.Equal(UDmmLibClass.StartMeasurementResult.MSTAT_INPHV, lib.StartMeasurement(UDmmLibClass.UDMM_MEASUREMENTS.UDMM_RES, 500));
+            lib.CloseLib();
         }
 
         [Fact]
