@@ -907,41 +907,60 @@ namespace UDmmLib
             public void SaveFile(string filePath, bool saveHashCode)
             {
                 int tempHash = 0;
-                // The file is always overwritten and written as UTF-8.
-                TextWriter writer = new StreamWriter(filePath, false, System.Text.Encoding.UTF8);
-                string tempString;
-
-                foreach (KeyValuePair<string, string> parameter in this.Parameters)
+                // The file is always overwritten and written as UTF-8, and closed even when a
+                // write fails.
+                using (TextWriter writer = new StreamWriter(filePath, false, System.Text.Encoding.UTF8))
                 {
-                    // Keys are written in upper case. Keys that differ only in case will end up
-                    // with the same name in the file.
-                    tempString = string.Format("{0}={1}", parameter.Key.ToUpper(), Escape(parameter.Value, myUseEscapeChar));
+                    string tempString;
 
-                    writer.WriteLine(tempString);
-
-                    // The checksum adds up string.GetHashCode of each written line, letting int
-                    // overflow wrap. These hashes can differ between .NET runtimes and processes,
-                    // so a stored checksum only matches one taken under the same runtime.
-                    tempHash += tempString.GetHashCode();
-                }
-
-                foreach (IniSection section in this.Sections.Values)
-                {
-                    writer.WriteLine();
-                    tempString = string.Format("[{0}]", section.SectionName);
-                    writer.WriteLine(tempString);
-                    tempHash += tempString.GetHashCode();
-
-                    foreach (KeyValuePair<string, string> parameter in section.Parameters)
+                    foreach (KeyValuePair<string, string> parameter in this.Parameters)
                     {
+                        // Keys are written in upper case. Keys that differ only in case will end up
+                        // with the same name in the file.
                         tempString = string.Format("{0}={1}", parameter.Key.ToUpper(), Escape(parameter.Value, myUseEscapeChar));
+
                         writer.WriteLine(tempString);
-                        tempHash += tempString.GetHashCode();
+
+                        // The checksum adds up LineHashCode of each written line, letting int
+                        // overflow wrap, so it is the same on every runtime and process.
+                        tempHash += LineHashCode(tempString);
                     }
+
+                    foreach (IniSection section in this.Sections.Values)
+                    {
+                        writer.WriteLine();
+                        tempString = string.Format("[{0}]", section.SectionName);
+                        writer.WriteLine(tempString);
+                        tempHash += LineHashCode(tempString);
+
+                        foreach (KeyValuePair<string, string> parameter in section.Parameters)
+                        {
+                            tempString = string.Format("{0}={1}", parameter.Key.ToUpper(), Escape(parameter.Value, myUseEscapeChar));
+                            writer.WriteLine(tempString);
+                            tempHash += LineHashCode(tempString);
+                        }
+                    }
+                    // The checksum line begins with # so that readers treat it as a comment.
+                    if (saveHashCode) { writer.WriteLine("#C=" + tempHash.ToString()); }
+                    writer.Close();
                 }
-                // The checksum line begins with # so that readers treat it as a comment.
-                if (saveHashCode) { writer.WriteLine("#C=" + tempHash.ToString()); }
-                writer.Close();
+            }
+
+            /// <summary>
+            /// The checksum hash of one line: the string hash of the 64-bit .NET Framework, fixed
+            /// here because string.GetHashCode differs between runtimes, bitness and processes.
+            /// </summary>
+            private static int LineHashCode(string line)
+            {
+                int hash1 = 5381;
+                int hash2 = hash1;
+                for (int i = 0; i < line.Length; i += 2)
+                {
+                    hash1 = ((hash1 << 5) + hash1) ^ line[i];
+                    if (i + 1 < line.Length)
+                        hash2 = ((hash2 << 5) + hash2) ^ line[i + 1];
+                }
+                return hash1 + (hash2 * 1566083941);
             }
             #endregion
         }

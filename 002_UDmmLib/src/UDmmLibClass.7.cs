@@ -50,7 +50,7 @@ namespace UDmmLib
                     if (line == string.Empty)
                         continue;
                     // Checksum rule: the hash line must be the last non-empty line. Its value must
-                    // equal the wrapped int sum of GetHashCode over every earlier non-empty line,
+                    // equal the wrapped int sum of LineHashCode over every earlier non-empty line,
                     // comment lines included.
                     if (checkHashCode)
                     {
@@ -72,7 +72,7 @@ namespace UDmmLib
                         {
                             // Addition is unchecked by default, so the sum wraps around on
                             // overflow instead of throwing.
-                            hashCode += line.GetHashCode();
+                            hashCode += LineHashCode(line);
                         }
                     }
                     line.Trim();

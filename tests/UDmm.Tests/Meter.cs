@@ -104,14 +104,23 @@ namespace UDmm.Tests
 
         /// <summary>
         /// Writes a UDMMser ini with its checksum line as the library checks it: the sum of the
-        /// hash codes of all lines before it.
+        /// hash codes of all lines before it, each the string hash of the 64-bit .NET Framework,
+        /// whatever runtime writes or reads the file.
         /// </summary>
         public static void WriteWithChecksum(string file, IEnumerable<string> lines)
         {
             List<string> body = lines.Where(l => l != string.Empty && !l.StartsWith("#C=")).ToList();
             int hash = 0;
             foreach (string line in body)
-                unchecked { hash += line.GetHashCode(); }
+            {
+                int hash1 = 5381, hash2 = 5381;
+                for (int i = 0; i < line.Length; i++)
+                    if (i % 2 == 0)
+                        hash1 = ((hash1 << 5) + hash1) ^ line[i];
+                    else
+                        hash2 = ((hash2 << 5) + hash2) ^ line[i];
+                hash += hash1 + hash2 * 1566083941;
+            }
             body.Add("#C=" + hash);
             File.WriteAllLines(file, body);
         }
