@@ -75,11 +75,9 @@ namespace UDmmLib
                             hashCode += LineHashCode(line);
                         }
                     }
-                    line.Trim();
-                    // Only a marker in the very first character counts, so a line indented before
-                    // '#' is not skipped here. It is still accepted by the comment-or-blank test
-                    // further down.
-                    if (line.IndexOfAny(new char[] { '#', ';', '-' }) == 0)
+                    string trimmedLine = line.Trim();
+                    // A marker in the first character after leading whitespace makes a comment.
+                    if (trimmedLine.IndexOfAny(new char[] { '#', ';', '-' }) == 0)
                         continue;
                     Match mat = reg.Match(line);
                     // A section header may be followed by a '#' or ';' comment, as in "[Main] ;
