@@ -44,19 +44,18 @@ namespace UDmmLib
 
             foreach (AssemblyName referedAssembly in referedAssemblies)
             {
-                // Matches on the simple name only, the text before the first comma, so version and
-                // culture are ignored. A requested name with no comma makes IndexOf return -1 and
-                // Substring throw.
-                if (referedAssembly.FullName.Substring(0, referedAssembly.FullName.IndexOf(",")) == args.Name.Substring(0, args.Name.IndexOf(",")))
+                // Matches on the simple name only, the text before the first comma (or the whole
+                // requested name where it has none), so version and culture are ignored.
+                if (referedAssembly.FullName.Substring(0, referedAssembly.FullName.IndexOf(",")) == args.Name.Split(',')[0])
                 {
-                    assemblyFileName = myApplicationPath + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
+                    assemblyFileName = myApplicationPath + args.Name.Split(',')[0] + ".dll";
                     break;
                 }
             }
 
-            // Null tells the runtime this handler cannot supply the assembly, so other handlers or
-            // the normal load failure follow.
-            if (assemblyFileName.Length == 0)
+            // Null tells the runtime this handler cannot supply the assembly, also when its DLL is
+            // not in this library's folder, so other handlers or the normal load failure follow.
+            if (assemblyFileName.Length == 0 || !System.IO.File.Exists(assemblyFileName))
             {
                 return null;
             }
