@@ -766,10 +766,11 @@ namespace UDmmLib
                         err = LastErrStr;
                     }
                     // A failed reading with no error text is only skipped and the loop keeps
-                    // polling. A reading with error text aborts without calling StopMeasurement_.
+                    // polling. A reading with error text stops the measurement and aborts.
                     if (err != string.Empty)
                     {
                         dumpWrite("GetStabilizedValue ERR: LastErrStr");
+                        StopMeasurement_();
                         return false;
                     }
                 }
