@@ -260,8 +260,11 @@ namespace UDmmLib
             if (DumpBufferingEnabled)
             {
                 dumpStopBuffering();
-                DumpBuffering = true;
-                DumpFileBuff.Clear();
+                lock (DumpLocker)
+                {
+                    DumpBuffering = true;
+                    DumpFileBuff.Clear();
+                }
             }
         }
 
