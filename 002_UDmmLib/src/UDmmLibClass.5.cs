@@ -798,7 +798,7 @@ namespace UDmmLib
                                 okCount++;
                             mVPrev = mV;
                             mV = retRes.TempProbeVolts;
-                            dumpWrite(string.Format("Stabilize after CalibrateTempDiode: tempProbe={0}mV / {1}°C t-Value={2:F2}°C", (mV == VAL_OL ? "---" : String.Format("{0:F3}", mV * 1000)), (retRes.TempProbeCelsius == VAL_OL ? "---" : String.Format("{0:F2}", retRes.TempProbeCelsius)), retRes.TempProbeCelsius, retRes.Value));
+                            dumpWrite(string.Format("Stabilize after CalibrateTempDiode: tempProbe={0}mV / {1}°C t-Value={3:F2}°C", (mV == VAL_OL ? "---" : String.Format("{0:F3}", mV * 1000)), (retRes.TempProbeCelsius == VAL_OL ? "---" : String.Format("{0:F2}", retRes.TempProbeCelsius)), retRes.TempProbeCelsius, retRes.Value));
                             if (okCount == 2 && Math.Abs(mV - mVPrev) <= TempProbeStab_mV && mVPrev != VAL_OL && mV != VAL_OL)
                             {
                                 dumpWrite("Stabilize after CalibrateTempDiode OK");
