@@ -182,6 +182,7 @@ namespace UDmmLib
             sDevSerial = string.Empty;
             sDevCalDate = string.Empty;
             LastUsbSerial = string.Empty;
+            _CyclicValueStr = string.Empty;
             FACTOR_OL = FACTOR_OL_DEF;
             lastMTypeValidTime_Delay = lastMTypeValidTime_Delay_DEF;
             _CyclicReadingLock = new object();

@@ -13,6 +13,7 @@ namespace UDmm.Tests
         {
             Meter.Input("VDC=1.2345");
             UDmmLibClass lib = Meter.Connected();
+            Assert.False(lib.GetMeasurement(0).valueOK);     // no value before a measurement
             Assert.Equal(R.MSTAT_OK, lib.StartMeasurement(M.UDMM_VDC, 0));
             UDmmLibClass.MeasurementResult res = Meter.ReadUntil(lib, "1.2345 V");
             Assert.Equal("5 V", res.RangeString);
