@@ -490,11 +490,11 @@ namespace UDmmPanel {
             setBlinkLed(ref dispLedR, 4000);
             lock (devAccessLocker) {
                 isInitialized = false;
+                if (criticalErrorString == string.Empty)
+                    criticalErrorString = MyUDmm.GetLastErrStr();
+                myStopMeasurement();
+                myCloseCommunication();
             }
-            if (criticalErrorString == string.Empty)
-                criticalErrorString = MyUDmm.GetLastErrStr();
-            myStopMeasurement();
-            myCloseCommunication();
             setDisplayPicture();
             if (criticalErrorString != string.Empty)
                 MessageBoxExType(criticalErrorString, Utils.MessageBoxEx.MessageBoxExButtons.Ok);            
@@ -627,12 +627,14 @@ namespace UDmmPanel {
 
             timer1.Enabled = false;
 
+            bool doCriticalError;
             lock (setCriticalErrorLocker) {
-                if (setCriticalError) {
-                    setCriticalError = false;
-                    CriticalError();
-                }
+                doCriticalError = setCriticalError;
+                setCriticalError = false;
             }
+            // outside that lock: CriticalError takes devAccessLocker, which the reading thread holds while it sets the flag
+            if (doCriticalError)
+                CriticalError();
 
             if (FirstDrawTime >= 0) {
                 timer1.Interval = 50;
@@ -847,6 +849,7 @@ namespace UDmmPanel {
                     grfx.DrawImage(bitmapItems, scaled,
                         item.srcPlace.X, item.srcPlace.Y, item.srcPlace.Width, item.srcPlace.Height,
                         GraphicsUnit.Pixel, wndDrawAttributes);
+                    wndDrawAttributes.Dispose();
                 }
                 if (prevAlpha != curAlpha)
                     invRegion.Union(scaled);
@@ -1031,10 +1034,11 @@ namespace UDmmPanel {
                 for (int index = 0; index < myPicItems.Length; index++) {
                     PICPOS_STR item = myPicItems[index];
                     if (item.mouseHandler != null) {
-                        Region testClick = new Region(item.mouseRegion.GetRegionData());
-                        testClick.Intersect(mouseRect);
-                        if (!testClick.IsEmpty(wndGraphics))
-                            return index;
+                        using (Region testClick = new Region(item.mouseRegion.GetRegionData())) {
+                            testClick.Intersect(mouseRect);
+                            if (!testClick.IsEmpty(wndGraphics))
+                                return index;
+                        }
                     }
                 }
             } finally {
