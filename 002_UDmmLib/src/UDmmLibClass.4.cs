@@ -332,6 +332,7 @@ namespace UDmmLib
         {
             if (StoreTempInfoFileName == "-")
                 return;
+            StreamWriter sw = null;
             try
             {
                 bool newFile = false;
@@ -347,7 +348,6 @@ namespace UDmmLib
                     }
                     newFile = true;
                 }
-                StreamWriter sw;
                 string line;
                 if (newFile)
                 {
@@ -396,6 +396,12 @@ namespace UDmmLib
             }
             catch
             {
+            }
+            finally
+            {
+                // closed also when a write fails, so the file is not left locked
+                if (sw != null)
+                    sw.Close();
             }
         }
 
