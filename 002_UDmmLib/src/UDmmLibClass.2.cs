@@ -698,9 +698,9 @@ namespace UDmmLib
             }
 
             int ticksNow = GetTickCountNZ();
-            int ticksNow_OpenLoop = ticksNow + 1500;
+            int ticksNow_OpenLoop = ticksNow + GetStabilizedValue_STABTIME_OL;
             int ticksNow_Start = ticksNow + stabTime;
-            int ticksNow_End = ticksNow_Start + 1500;    // keep measuring 1.5s after stability given 
+            int ticksNow_End = ticksNow_Start + GetStabilizedValue_AVRTIME;    // keep measuring 1.5s after stability given 
 
             double val_1 = 0.0;
             double val_2 = 0.0;
@@ -732,7 +732,7 @@ namespace UDmmLib
                             fBit = 3;
                             // Once stable, the end time moves to 1.5s from now. The loop keeps
                             // reading and summing samples for the average until then.
-                            ticksNow_End = ticksNow + 1500;   // continue averaging for 1.5s...
+                            ticksNow_End = ticksNow + GetStabilizedValue_AVRTIME;   // continue averaging for 1.5s...
                         }
                         else if (ticksNow - ticksNow_OpenLoop >= 0 && val_1 == VAL_OL && val_2 == VAL_OL)
                         {
@@ -837,11 +837,11 @@ namespace UDmmLib
                 return false;
             }
 
-            dumpWrite(string.Format("CalibrateTempDiode_0mV mV qVal changed from {0} to {1}", UdmmCfg[0].cfg_qVal, -retVal));
-            // The offset is applied negated to config entries 0 and 35, so later readings subtract
-            // it.
-            UdmmCfg[0].cfg_qVal = -retVal;
-            UdmmCfg[35].cfg_qVal = -retVal;
+            dumpWrite(string.Format("CalibrateTempDiode_0mV mV qVal changed from {0} to {1}", UdmmCfg[(int)UDMM_CFGinx.UDMMinx_VDC_50mV].cfg_qVal, -retVal));
+            // The offset is applied negated to the 50 mV DC and the temperature entries, so later
+            // readings subtract it.
+            UdmmCfg[(int)UDMM_CFGinx.UDMMinx_VDC_50mV].cfg_qVal = -retVal;
+            UdmmCfg[(int)UDMM_CFGinx.UDMMinx_TEMP].cfg_qVal = -retVal;
             return true;
         }
 
@@ -903,7 +903,7 @@ namespace UDmmLib
             int n = GetTickCountNZ();
             // The OL factor is widened only for this resistance measurement and always restored
             // before any return that depends on rc.
-            FACTOR_OL = 2.0;                // avoid OL measurements 
+            FACTOR_OL = FACTOR_OL_EXT;      // avoid OL measurements 
 
             bool rc = GetStabilizedValue(UDMM_MEASUREMENTS.UDMM_RES, 5000, TempThResStab_Ohm, ref retVal, TempThResStab_msec);
 

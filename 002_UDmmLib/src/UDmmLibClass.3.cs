@@ -47,7 +47,7 @@ namespace UDmmLib
 			// VDC_0mV and the two special ranges (indexes 16 and 19, unless SpecDeviceON) are also
 			// refused. _GetMesCalibFactors uses the same rule, so anything written here can be
 			// read back.
-			if (ncfg >= this.UdmmCfg.GetLength(0) || UdmmCfg[ncfg].cfg_mType == UDMM_MEASUREMENTS.UDMM_TEMP || UdmmCfg[ncfg].cfg_mType == UDMM_MEASUREMENTS.UDMM_VDC_0mV || ((ncfg == 16 || ncfg == 19) && !SpecDeviceON) || (UdmmCfg[ncfg].cfg_kAddr == 0 || UdmmCfg[ncfg].cfg_qAddr == 0))
+			if (ncfg >= this.UdmmCfg.GetLength(0) || UdmmCfg[ncfg].cfg_mType == UDMM_MEASUREMENTS.UDMM_TEMP || UdmmCfg[ncfg].cfg_mType == UDMM_MEASUREMENTS.UDMM_VDC_0mV || ((ncfg == (int)UDMM_CFGinx.UDMMinx_IDC_300uA || ncfg == (int)UDMM_CFGinx.UDMMinx_IAD_300uA) && !SpecDeviceON) || (UdmmCfg[ncfg].cfg_kAddr == 0 || UdmmCfg[ncfg].cfg_qAddr == 0))
 			{
 				this.SetLastErr(ERROR_CODE.ERR_ILLMESSEL);
 				return false;
@@ -125,13 +125,13 @@ namespace UDmmLib
 				// length check guards against any other result.
 				string s = String.Format("{0:D2}{1:D2}{2:D2}", dtNow.Year % 100, dtNow.Month, dtNow.Day);
 				byte[] scal_bytes = Encoding.UTF8.GetBytes(s);
-				if (scal_bytes.Length != 6)
+				if (scal_bytes.Length != EEPROM_LEN_CALDATE)
 				{
 					this.SetLastErr(ERROR_CODE.ERR_INTERNAL);
 					return false;
 				}
 
-				if (!this.writeMemBytes(491, scal_bytes))
+				if (!this.writeMemBytes(EEPROM_ADDR_CALDATE, scal_bytes))
 				{
 					this.SetLastErr(ERROR_CODE.ERR_DEVREAD);
 					return false;
@@ -190,7 +190,7 @@ namespace UDmmLib
 				if (this.UdmmCfg[ncfg].cfg_mType == mType && this.UdmmCfg[ncfg].cfg_mRange == mRange)
 					break;
 			}
-			if (ncfg >= this.UdmmCfg.GetLength(0) || UdmmCfg[ncfg].cfg_mType == UDMM_MEASUREMENTS.UDMM_TEMP || UdmmCfg[ncfg].cfg_mType == UDMM_MEASUREMENTS.UDMM_VDC_0mV || ((ncfg == 16 || ncfg == 19) && !SpecDeviceON) || (UdmmCfg[ncfg].cfg_kAddr == 0 || UdmmCfg[ncfg].cfg_qAddr == 0))
+			if (ncfg >= this.UdmmCfg.GetLength(0) || UdmmCfg[ncfg].cfg_mType == UDMM_MEASUREMENTS.UDMM_TEMP || UdmmCfg[ncfg].cfg_mType == UDMM_MEASUREMENTS.UDMM_VDC_0mV || ((ncfg == (int)UDMM_CFGinx.UDMMinx_IDC_300uA || ncfg == (int)UDMM_CFGinx.UDMMinx_IAD_300uA) && !SpecDeviceON) || (UdmmCfg[ncfg].cfg_kAddr == 0 || UdmmCfg[ncfg].cfg_qAddr == 0))
 			{
 				this.SetLastErr(ERROR_CODE.ERR_ILLMESSEL);
 				return null;
@@ -327,7 +327,7 @@ namespace UDmmLib
 				{
 					// Skip TEMP and VDC_0mV, and the special ranges unless enabled
 					if (UdmmCfg[i].cfg_mType != UDMM_MEASUREMENTS.UDMM_TEMP && UdmmCfg[i].cfg_mType != UDMM_MEASUREMENTS.UDMM_VDC_0mV // skip those
-					&& (i != 16 && i != 19 || SpecDeviceON))
+					&& (i != (int)UDMM_CFGinx.UDMMinx_IDC_300uA && i != (int)UDMM_CFGinx.UDMMinx_IAD_300uA || SpecDeviceON))
 					{
 						// The date is requested only for the first range that gets written
 						// (calDatePassed is still false). So the file is deleted and the date
@@ -813,7 +813,7 @@ namespace UDmmLib
 			{
 				int n = 1;
 
-				using (TextReader reader = new StreamReader(retpath + "\\admin.conf"))
+				using (TextReader reader = new StreamReader(retpath + "\\" + AdminConfFileName))
 				{
 					string f = String.Empty;
 					while ((f = reader.ReadLine()) != null)

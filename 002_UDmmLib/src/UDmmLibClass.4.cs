@@ -783,7 +783,7 @@ namespace UDmmLib
         {
             dumpWrite(string.Format("readDevMemBytes(addr={0:X4},n={1})", addr, n));
             // The readable area is addresses 0 to 510; addr + n must stay at or below 511.
-            if (n < 1 || addr + n > 511)
+            if (n < 1 || addr + n > EEPROM_ADDR_MAX)
             {
                 dumpWrite("readDevMemBytes ERR illegal address+length");
                 return null;
@@ -792,13 +792,13 @@ namespace UDmmLib
             int pos = 0;
             while (pos < n)
             {
-                if (!writeDevCmd((byte)68, (byte)0, (byte)(addr & 255), (byte)((addr >> 8) & 255), (byte)0))
+                if (!writeDevCmd(CMD_GET_DEVICE_MEM, 0, (byte)(addr & 255), (byte)((addr >> 8) & 255), 0))
                 {
                     dumpWrite("readDevMemBytes err WR");
                     return null;
                 }
                 byte[] answer = new byte[5];
-                if (!readDevCmd(answer, 68))
+                if (!readDevCmd(answer, CMD_GET_DEVICE_MEM))
                 {
                     dumpWrite("readDevMemBytes err RD");
                     return null;
@@ -903,8 +903,8 @@ namespace UDmmLib
             dumpWrite("checkDevSerialAndCalDate()");
             // The serial sits at 499 to 506 and the cal date at 491 to 496, both in the readable
             // area.
-            sDevSerial = readDevMemString(499, 8);
-            sDevCalDate = readDevMemString(491, 6);
+            sDevSerial = readDevMemString(EEPROM_ADDR_SN, EEPROM_LEN_SN);
+            sDevCalDate = readDevMemString(EEPROM_ADDR_CALDATE, EEPROM_LEN_CALDATE);
             if (sDevSerial == string.Empty || sDevCalDate == string.Empty)
             {
                 dumpWrite("checkDevSerialAndCalDate cannot read devices info - err & skipped");

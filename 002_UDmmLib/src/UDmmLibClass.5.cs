@@ -38,7 +38,7 @@ namespace UDmmLib
             retVal = Double.NaN;
             // The device memory window ends at 511, so the four bytes at addr..addr+3 must satisfy
             // addr+4 <= 511. The highest accepted address is 507.
-            if (addr + 4 > 511)
+            if (addr + 4 > EEPROM_ADDR_MAX)
             {
                 dumpWrite("readMemFloatValue ERR illegal address+length");
                 return false;
@@ -47,13 +47,13 @@ namespace UDmmLib
             byte addr2 = (byte)((addr >> 8) & 0xff);
             // Command 68 reads memory at the little-endian address addr1/addr2, and the reply
             // carries the float in bytes 1..4.
-            if (!writeDevCmd(68, 0, addr1, addr2, 0))
+            if (!writeDevCmd(CMD_GET_DEVICE_MEM, 0, addr1, addr2, 0))
             {
                 dumpWrite("readMemFloatValue err WR");
                 return false;
             }
             byte[] buf = new byte[5];
-            if (!readDevCmd(buf, 68))
+            if (!readDevCmd(buf, CMD_GET_DEVICE_MEM))
             {
                 dumpWrite("readMemFloatValue err RD");
                 return false;
@@ -71,7 +71,7 @@ namespace UDmmLib
         private bool writeMemFloatValue(UInt16 addr, float setVal)
         {
             dumpWrite(string.Format("writeMemFloatValue(addr={0:X}, val={1})", addr, setVal));
-            if (addr + 4 > 511)
+            if (addr + 4 > EEPROM_ADDR_MAX)
             {
                 dumpWrite("writeMemFloatValue ERR illegal address+length");
                 return false;
@@ -82,14 +82,14 @@ namespace UDmmLib
             {
                 byte addr1 = (byte)(addr & 0xff);
                 byte addr2 = (byte)((addr >> 8) & 0xff);
-                if (!writeDevCmd(4, 0,
+                if (!writeDevCmd(CMD_WR_DEVICE_MEM, 0,
                     addr1, addr2, setValArray[i]))
                 {
                     dumpWrite("writeMemFloatValue err WR");
                     return false;
                 }
                 byte[] buf = new byte[5];
-                if (!readDevCmd(buf, 4))
+                if (!readDevCmd(buf, CMD_WR_DEVICE_MEM))
                 {
                     dumpWrite("writeMemFloatValue err RD");
                     return false;
@@ -105,7 +105,7 @@ namespace UDmmLib
             dumpWrite(string.Format("writeMemBytes(addr={0:X}, bBuf[{1}])", addr, bBuf.Length));
             // An empty buffer is rejected, and so is any range ending past 510. Writing stops at
             // the first unacknowledged byte, which leaves a partial write.
-            if (bBuf.Length < 1 || (addr + bBuf.Length) > 511)
+            if (bBuf.Length < 1 || (addr + bBuf.Length) > EEPROM_ADDR_MAX)
             {
                 dumpWrite("writeMemBytes ERR illegal address+length");
                 return false;
@@ -115,13 +115,13 @@ namespace UDmmLib
             {
                 byte addr1 = (byte)(addr & 0xff);
                 byte addr2 = (byte)((addr >> 8) & 0xff);
-                if (!writeDevCmd(4, 0, addr1, addr2, bBuf[i]))
+                if (!writeDevCmd(CMD_WR_DEVICE_MEM, 0, addr1, addr2, bBuf[i]))
                 {
                     dumpWrite("writeMemBytes err WR");
                     return false;
                 }
                 byte[] buf = new byte[5];
-                if (!readDevCmd(buf, 4))
+                if (!readDevCmd(buf, CMD_WR_DEVICE_MEM))
                 {
                     dumpWrite("writeMemBytes err RD");
                     return false;
@@ -185,7 +185,7 @@ namespace UDmmLib
         /// </summary>
         private bool readDevCmd(byte[] buf, int cmd)
         {
-            if (!readDevCHK(buf) || buf[0] != cmd + 128)
+            if (!readDevCHK(buf) || buf[0] != cmd + CMD_ANSWER_OK)
                 return false;
             return true;
         }
@@ -497,8 +497,8 @@ namespace UDmmLib
             // 2.0 range, still select it.
             for (_CyclicCFGinx = 0; _CyclicCFGinx < UdmmCfg.GetLength(0); _CyclicCFGinx++)
             {
-                // The 300 uA ranges (UDMM_CFG_TEMPC/TEMPF) can only be chosen when SpecDeviceON is set.
-                if ((_CyclicCFGinx == (int)UDMM_CFGinx.UDMM_CFG_TEMPC || _CyclicCFGinx == (int)UDMM_CFGinx.UDMM_CFG_TEMPF) && SpecDeviceON == false)
+                // The 300 uA ranges can only be chosen when SpecDeviceON is set.
+                if ((_CyclicCFGinx == (int)UDMM_CFGinx.UDMMinx_IDC_300uA || _CyclicCFGinx == (int)UDMM_CFGinx.UDMMinx_IAD_300uA) && SpecDeviceON == false)
                     continue;
                 double mRangeSup = UdmmCfg[_CyclicCFGinx].cfg_mRange;
                 bool auto = UdmmCfg[_CyclicCFGinx].cfg_isAutoPrev || UdmmCfg[_CyclicCFGinx].cfg_isAutoNext;

@@ -58,10 +58,10 @@ namespace UDmmLib
                     if ((v == VAL_OL) || (v == -VAL_OL))
                     {
                         if ((_CyclicTempValueOK == v) ||
-                            ((_CyclicTempTimeOL != 0) && ((tmpTime - (_CyclicTempTimeOL + 1500)) > 0)))
+                            ((_CyclicTempTimeOL != 0) && ((tmpTime - (_CyclicTempTimeOL + _CyclicTempv_delayOL)) > 0)))
                         {
                             if (_CyclicTempValueOK == v) dumpWrite("_Cyclic_FormatValue TEMPV OL continues");
-                            else dumpWrite(string.Format("_Cyclic_FormatValue TEMPV OL accepted after {0}ms", 1500));
+                            else dumpWrite(string.Format("_Cyclic_FormatValue TEMPV OL accepted after {0}ms", _CyclicTempv_delayOL));
 
                             _CyclicTempTimeOK = tmpTime;
                             _CyclicTempValueOK = v;
@@ -94,7 +94,7 @@ namespace UDmmLib
                         // A jump of more than 0.5 between two readings in a row is not accepted.
                         // The value is accepted once two readings in a row agree within 0.5. For
                         // example, after 20.0, 25.0 is rejected, then 25.3 is accepted.
-                        if (Math.Abs(_CyclicTempValuePrev - v) <= 0.5)
+                        if (Math.Abs(_CyclicTempValuePrev - v) <= _CyclicTempValueMaxDiff)
                         {
                             _CyclicTempTimeOK = tmpTime;
                             _CyclicTempValueOK = v;
@@ -500,7 +500,7 @@ namespace UDmmLib
         {
             dumpWrite("_Cyclic Read temperature and processor's ADC");
             // Internal temperature is read every cycle, before the interrupt flag is read.
-            if (!_Cyclic_Send(_Cyclic_mSeqR[6]))//Internal temperature data.
+            if (!_Cyclic_Send(_Cyclic_mSeqR[(int)_CyclicRead_INX._CyclicRead_ITEMP]))//Internal temperature data.
             {
                 return false;
             }
@@ -511,7 +511,7 @@ namespace UDmmLib
 
             //Clear 0x7003 bit4(INSTAVLD_) by reading this configured register
             dumpWrite("_Cyclic Read intrpt flag");
-            if (!_Cyclic_Send(_Cyclic_mSeqR[8]))
+            if (!_Cyclic_Send(_Cyclic_mSeqR[(int)_CyclicRead_INX._CyclicRead_INTR]))
             {
                 return false;
             }
@@ -528,7 +528,7 @@ namespace UDmmLib
                 //  TCNTSTR_QBWR IS GLOBAL
                 dumpWrite("_Cyclic Read time-based counter");
                 //TCNTSTR_QBWR IS GLOBAL
-                if (!_Cyclic_Send(_Cyclic_mSeqR[0]))
+                if (!_Cyclic_Send(_Cyclic_mSeqR[(int)_CyclicRead_INX._CyclicRead_TCNT]))
                 {
                     return false;
                 }
@@ -541,7 +541,7 @@ namespace UDmmLib
                 //  SCNTSTR_QBWR IS GLOBAL
                 dumpWrite("_Cyclic Read signal counter");
                 //SCNTSTR_QBWR IS GLOBAL
-                if (!_Cyclic_Send(_Cyclic_mSeqR[1]))
+                if (!_Cyclic_Send(_Cyclic_mSeqR[(int)_CyclicRead_INX._CyclicRead_SCNT]))
                 {
                     return false;
                 }
@@ -587,7 +587,7 @@ namespace UDmmLib
                     // timer is restarted and a value is forced. Capacitance is forced to just
                     // above overload, meaning it is too large. Frequency is forced to 0 Hz,
                     // meaning no signal.
-                    if (GetTickCountNZ() - (_Cyclic_cntTriggeredTime + 1500) >= 0)
+                    if (GetTickCountNZ() - (_Cyclic_cntTriggeredTime + _Cyclic_cntTriggeredTimeout) >= 0)
                     {
                         //Interruption not comes for 1.5 sec, force OL
                         switch (_CyclicCFG.cfg_measID)
@@ -612,7 +612,7 @@ namespace UDmmLib
             {
                 //INSTA<0> High resolution ADC conversion completion flag
                 dumpWrite("_Cyclic INSTA<0> = 1 => Read ADC high-resolution");
-                if (!_Cyclic_Send(_Cyclic_mSeqR[5]))
+                if (!_Cyclic_Send(_Cyclic_mSeqR[(int)_CyclicRead_INX._CyclicRead_ADCH]))
                 {
                     return false;
                 }

@@ -395,9 +395,7 @@ namespace UDmmLib
             /// <summary>
             /// Equals the entry count, 37, so it can size the configuration buffer.
             /// </summary>
-            UDMMinx_NUM,            // number
-            UDMM_CFG_TEMPC = UDMMinx_IDC_300uA,     // 300 uA ranges: special device only
-            UDMM_CFG_TEMPF = UDMMinx_IAD_300uA
+            UDMMinx_NUM             // number
         };
         public enum UDMM_MEASUREMENTS : int
         {
