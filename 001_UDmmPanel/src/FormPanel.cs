@@ -378,7 +378,7 @@ namespace UDmmPanel {
             myPicItemsAddHandle(PICPOS_CODES.RNG_DN,   new MouseHandler(mouseHandler_rangeUpDn));
             myPicItemsAddHandle(PICPOS_CODES.RNG_UP,   new MouseHandler(mouseHandler_rangeUpDn));
             myPicItemsAddHandle(PICPOS_CODES.LOGO,     new MouseHandler(mouseHandler_LOGO));
-            myPicItemsAddHandle(PICPOS_CODES.SEL_FIRST,new MouseHandler(mouseHandler_SEL));
+            myPicItemsAddHandle(PICPOS_CODES.SEL_VDC,  new MouseHandler(mouseHandler_SEL));
             myPicItemsAddHandle(PICPOS_CODES.SEL_VAC,  new MouseHandler(mouseHandler_SEL));
             myPicItemsAddHandle(PICPOS_CODES.SEL_VAD,  new MouseHandler(mouseHandler_SEL));
             myPicItemsAddHandle(PICPOS_CODES.SEL_ADC,  new MouseHandler(mouseHandler_SEL));
@@ -425,7 +425,7 @@ namespace UDmmPanel {
         /// Gets index of myPicItems array that has given item code.
         /// </summary>
         private int GetItemInx(char ch) {
-            return GetItemInx((PICPOS_CODES)((int)ch));
+            return GetItemInx((PICPOS_CODES)ch);
         }
         private int GetItemInx(PICPOS_CODES code) {            
             int inx = (int)code;
@@ -530,7 +530,7 @@ namespace UDmmPanel {
         /// </summary>
         #region < setMMode > 
         private void setMMode(UDmmPanel.FormPanel.RANGES_STR[] modeTab, int modeRng) {
-            Thread voltageThread;
+            Thread libCallThread;
             UDmmLib.UDmmLibClass.ERROR_CODE commandErr;
 
             lock (devAccessLocker) {
@@ -544,10 +544,10 @@ namespace UDmmPanel {
                 if (!isInitialized) {
                     ShowCommLed(true);
                     initializeCommunicationDevIDN = string.Empty;
-                    voltageThread = new Thread(initializeCommunicationThreadProc);
-                    voltageThread.Start();
+                    libCallThread = new Thread(initializeCommunicationThreadProc);
+                    libCallThread.Start();
                     dispHourglass = dispHourglassStep;
-                    while (voltageThread.IsAlive) {
+                    while (libCallThread.IsAlive) {
                         Thread.Sleep(100);
                         switchBlinkLeds();
                         setDisplayPicture();
@@ -582,10 +582,10 @@ namespace UDmmPanel {
 
                     do {
                         ShowCommLed(true);
-                        voltageThread = new Thread(startMeasurementThreadProc);
-                        voltageThread.Start();
+                        libCallThread = new Thread(startMeasurementThreadProc);
+                        libCallThread.Start();
                         dispHourglass = dispHourglassStep;
-                        while (voltageThread.IsAlive) {
+                        while (libCallThread.IsAlive) {
                             Thread.Sleep(100);
                             switchBlinkLeds();
                             setDisplayPicture();
@@ -706,7 +706,7 @@ namespace UDmmPanel {
                                 lock (dispDataLocker) {
                                     dispValueText = resultValue.ValueString;
                                     if (showInternalTempInfoWindow)
-                                        dispInternalTemp = string.Format("int={0:F2}°C probe={1}mV / {2}°C tElem={3}°C", resultValue.TempIntCelsius, resultValue.TempProbeVolts == 1e32 ? "---" : string.Format("{0:F3}", resultValue.TempProbeVolts * 1000.0), resultValue.TempProbeCelsius == 1e32 ? "---" : string.Format("{0:F2}",resultValue.TempProbeCelsius), resultValue.TempTElemCelsius == 1e32 ? "---" : string.Format("{0:F2}", resultValue.TempTElemCelsius));
+                                        dispInternalTemp = string.Format("int={0:F2}°C probe={1}mV / {2}°C tElem={3}°C", resultValue.TempIntCelsius, resultValue.TempProbeVolts == UDmmLib.UDmmLibClass.VAL_OL ? "---" : string.Format("{0:F3}", resultValue.TempProbeVolts * 1000.0), resultValue.TempProbeCelsius == UDmmLib.UDmmLibClass.VAL_OL ? "---" : string.Format("{0:F2}",resultValue.TempProbeCelsius), resultValue.TempTElemCelsius == UDmmLib.UDmmLibClass.VAL_OL ? "---" : string.Format("{0:F2}", resultValue.TempTElemCelsius));
                                     if (currentModeTab == rangesHZ) { // remove units from hz display                                        
                                         i = dispValueText.IndexOf(' ');
                                         if (i > 0)
@@ -805,7 +805,7 @@ namespace UDmmPanel {
             setDisplayPicture();
         }
         private void drawItem(Graphics grfx, PICPOS_CODES code, ref Region invRegion, bool changed) {
-            drawItem(grfx, code, ref invRegion, changed?false:true, true);
+            drawItem(grfx, code, ref invRegion, !changed, true);
         }
         private void drawItem(Graphics grfx, PICPOS_CODES code, ref Region invRegion, bool prevVis, bool currVis) {
             int index;
@@ -943,12 +943,12 @@ namespace UDmmPanel {
                     if (FirstDrawTime == 0)
                         FirstDrawTime = 1;
                 }
-                if (Environment.TickCount >= FirstDrawTime + NoValueTimeout - 600) // leave the last frame to be drawn by normal code
+                if (Environment.TickCount >= FirstDrawTime + FirstDrawAnimTime - 600) // leave the last frame to be drawn by normal code
                     FirstDrawTime = -1;
 
                 if (FirstDrawTime >= 0) {
                     // magnify
-                    double z = (Environment.TickCount - FirstDrawTime) / (double)NoValueTimeout;
+                    double z = (Environment.TickCount - FirstDrawTime) / (double)FirstDrawAnimTime;
                     z = Math.Pow(z, 2);
                     drawItem(wndGraphics, PICPOS_CODES.BCKG, ref needInvalidate, 0, z, false);
                 } else {
@@ -1160,7 +1160,7 @@ namespace UDmmPanel {
                     currentModeCode = itemCode;
                     mode = currentModeTab;
                     switch (itemCode) {
-                        case PICPOS_CODES.SEL_FIRST:
+                        case PICPOS_CODES.SEL_VDC:
                             mode = rangesVDC;
                             break;
                         case PICPOS_CODES.SEL_VAC:
