@@ -380,7 +380,7 @@ namespace UDmmLib
             }
 
             // allow exceptions not being overwritten
-            if (ex.GetType() != (new InvalidOperationException()).GetType() || !bIgnore)
+            if (ex.GetType() != typeof(InvalidOperationException) || !bIgnore)
                 return SetLastErr(ERROR_CODE.ERR_EXCEPTION, " : " + ex.Message);
 
             lock (LastErrLock)
@@ -594,11 +594,11 @@ namespace UDmmLib
             // ------------------------------------------------  device initial version check  -----------------
 
             // get DeviceVersion...
-            string s1 = string.Empty;
+            string devVersion = string.Empty;
 
             try
             {
-                s1 = _InitializeCommunication(portNumber, true);
+                devVersion = _InitializeCommunication(portNumber, true);
             }
             catch (Exception ex)
             {
@@ -612,7 +612,7 @@ namespace UDmmLib
             bool ok = CloseCommunicationFun(true);
             CallLockCheck(false);
             if (ok)
-                return s1;
+                return devVersion;
             return null;
         }
 

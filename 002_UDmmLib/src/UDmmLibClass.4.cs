@@ -433,7 +433,7 @@ namespace UDmmLib
         /// </summary>
         private DateTime DateTimeMsNow()
         {
-            return _startDateTime.AddMilliseconds((double)(Environment.TickCount - _startTick));
+            return _startDateTime.AddMilliseconds(Environment.TickCount - _startTick);
         }
 
         /// <summary>
@@ -531,7 +531,7 @@ namespace UDmmLib
                     }
                     else
                     {
-                        serial = devList[i].SerialNumber.ToString();
+                        serial = devList[i].SerialNumber;
                     }
                     // Strings from the driver may carry trailing NULs and are cut at the first
                     // one.
@@ -546,7 +546,7 @@ namespace UDmmLib
                     }
                     else
                     {
-                        description = devList[i].Description.ToString();
+                        description = devList[i].Description;
                     }
                     zeroPos = description.IndexOf('\0');
                     if (zeroPos >= 0)
@@ -573,7 +573,7 @@ namespace UDmmLib
                         continue;
                     }
 
-                    string devDesc = devList[i].Description.ToString();
+                    string devDesc = devList[i].Description;
                     int descEnd = devDesc.IndexOf('\0');
                     if (descEnd == 0)
                         devDesc = string.Empty;
@@ -592,7 +592,7 @@ namespace UDmmLib
                             dumpWrite("OpenByIndex err ftStatus=" + ftStatus.ToString());
                             continue;
                         }
-                        ftStatus = ftdiDevice1.SetBaudRate((uint)UDMM_BAUD_RATE);
+                        ftStatus = ftdiDevice1.SetBaudRate(UDMM_BAUD_RATE);
                         if (ftStatus != FTDI.FT_STATUS.FT_OK)
                             dumpWrite("SetBaudRate err ftStatus=" + ftStatus.ToString());
                         // Each setup step runs only if the one before succeeded; the first failure

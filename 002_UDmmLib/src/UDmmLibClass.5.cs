@@ -872,14 +872,13 @@ namespace UDmmLib
 
         private bool _Cyclic_Send(byte[] TxBuf)
         {
-            byte[] iBuf = _Cyclic_iBuf;
             try
             {
                 if (!writeDevCmd(TxBuf))
                 {
                     return false;
                 }
-                if (!readDevCmd(iBuf, TxBuf[0]))
+                if (!readDevCmd(_Cyclic_iBuf, TxBuf[0]))
                 {
                     SetLastErr(ERROR_CODE.ERR_DEVREAD);
                     return false;
@@ -905,7 +904,7 @@ namespace UDmmLib
         }
         private UInt32 _Cyclic_GetD4WordData(int inx)
         {
-            return (UInt32)(_Cyclic_iBuf[inx + 3] * 16777216u + _Cyclic_iBuf[inx + 2] * 65536u + _Cyclic_iBuf[inx + 1] * 256u + _Cyclic_iBuf[inx]);
+            return _Cyclic_iBuf[inx + 3] * 16777216u + _Cyclic_iBuf[inx + 2] * 65536u + _Cyclic_iBuf[inx + 1] * 256u + _Cyclic_iBuf[inx];
         }
         private byte _Cyclic_GetByteData(int inx)
         {
@@ -920,11 +919,11 @@ namespace UDmmLib
         {
             double f;
             bool negF;
-            if ((tempU32 & (UInt32)0x800000) != 0)
+            if ((tempU32 & 0x800000) != 0)
             {
                 // After this step 0x800000 stays 0x800000; its bit 23 is summed below, so the
                 // most negative input comes out as -2.0.
-                tempU32 = ((~tempU32) & (UInt32)0xffffff) + 1;
+                tempU32 = ((~tempU32) & 0xffffff) + 1;
                 negF = true;
             }
             else negF = false;

@@ -317,8 +317,7 @@ namespace UDmmLib
 
                 //High-resolution ADC conversion data, low byte always zero
                 case _CyclicRead_INX._CyclicRead_ADCH:
-                    tempFloat1 = _Cyclic_GetFloatFrom3B(_Cyclic_GetDWordData(1));
-                    tempFloat0 = tempFloat1;
+                    tempFloat0 = _Cyclic_GetFloatFrom3B(_Cyclic_GetDWordData(1));
 
                     tempFloat1 = _CyclicCFG.cfg_kVal * tempFloat0 + _CyclicCFG.cfg_qVal;
                     dumpWrite(string.Format("_Cyclic_Parse High-resolution ADC: tempFloat0 = {0:G}  calib-val = {1:G} [{2}]", tempFloat0, tempFloat1, _CyclicCFG.cfg_unit));

@@ -24,7 +24,6 @@ namespace UDmmLib
                     using (TextReader tr = new StreamReader(filePath))
                     {
                         string line;
-                        line = string.Empty;
                         while ((line = tr.ReadLine()) != null)
                         {
                             lines.Add(line);
@@ -33,7 +32,6 @@ namespace UDmmLib
                     }
                 }
                 catch { }
-                string[] splitted = lines.ToArray();
                 int hash;
                 Regex reg;
                 if (myUseEscapeChar)
@@ -45,7 +43,7 @@ namespace UDmmLib
                 IniParameters currParam = Parameters;
                 int hashCode = 0;
                 bool eofFound = false;
-                foreach (string line in splitted)
+                foreach (string line in lines)
                 {
                     if (line == string.Empty)
                         continue;
