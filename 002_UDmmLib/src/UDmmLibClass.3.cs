@@ -489,27 +489,27 @@ namespace UDmmLib
 			{
 				// Check out max. expected limit
 				double limit;
-				double millivoltStabilizationErr;
+				double stabilizationErr;
 				// Current ranges allow up to 20.0 and use a stabilization value of 50. Other
 				// ranges allow up to 1.0 and use 5. The value is passed to MeasureStart and then
 				// divided by 10 to become the stability tolerance (5 and 0.5).
 				if (mType == UDMM_MEASUREMENTS.UDMM_IDC || mType == UDMM_MEASUREMENTS.UDMM_IAD)
 				{
-					millivoltStabilizationErr = 50;
+					stabilizationErr = 50;
 					limit = 20.0;
 				}
 				else
 				{
-					millivoltStabilizationErr = 5;
+					stabilizationErr = 5;
 					limit = 1.0;
 				}
 
 				dumpWrite("_StartMeasurementFun check " + limit.ToString() + "V");
-				if (!MeasureStart(UDMM_MEASUREMENTS.UDMM_VAD, millivoltStabilizationErr, true))
+				if (!MeasureStart(UDMM_MEASUREMENTS.UDMM_VAD, stabilizationErr, true))
 					return StartMeasurementResult.MSTAT_ERR;
 
 				dumpWrite("_StartMeasurementFun wait stab");
-				millivoltStabilizationErr /= 10.0;
+				stabilizationErr /= 10.0;
 
 				// wait and check stability
 				Thread.Sleep(_CyclicTime_autorange);
@@ -533,7 +533,7 @@ namespace UDmmLib
 
 						dumpWrite("_StartMeasurementFun val=" + voltage.ToString());
 						// We have two readings, check stability
-						if (lastVoltage >= 0.0 && System.Math.Abs(voltage - lastVoltage) <= millivoltStabilizationErr)
+						if (lastVoltage >= 0.0 && System.Math.Abs(voltage - lastVoltage) <= stabilizationErr)
 							break;
 					}
 					else
